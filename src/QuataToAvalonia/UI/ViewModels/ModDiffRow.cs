@@ -1,0 +1,3 @@
+namespace QuataTo.UI.ViewModels;
+
+public record ModDiffRow(string Title, string SizeText, string PreviewUrl, string Error);
