@@ -387,6 +387,7 @@ namespace QuataTo.Services
             return config.CustomServers.Select(cs => new ServerData
             {
                 Id = $"custom:{cs.Id}",
+                Kind = "conan",
                 Name = cs.Name,
                 Ip = cs.Host,
                 GamePort = cs.GamePort,

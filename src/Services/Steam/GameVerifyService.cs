@@ -84,7 +84,7 @@ namespace QuataTo.Services.Steam
             {
                 Report(new VerifyProgress { Stage = "connecting",
                     StageMessage = "Подключение к Steam..." });
-                await session.ConnectAsync(creds.Login, creds.RefreshToken, ct);
+                await session.ConnectAsync(creds.AccountName, creds.RefreshToken, ct);
 
                 Report(new VerifyProgress { Stage = "app-info",
                     StageMessage = "Запрос информации об игре..." });
@@ -445,7 +445,7 @@ namespace QuataTo.Services.Steam
             try
             {
                 using var session = new AuthedSteamSession();
-                await session.ConnectAsync(creds.Value.Login, creds.Value.RefreshToken, ct);
+                await session.ConnectAsync(creds.Value.AccountName, creds.Value.RefreshToken, ct);
 
                 KeyValue? kv = await GetAppInfoAsync(session, appId, ct);
                 KeyValue? depots = kv?["depots"];
@@ -683,7 +683,7 @@ namespace QuataTo.Services.Steam
             using (var session = new AuthedSteamSession())
             {
                 ReportDownload("connecting", "Подключение к Steam...", "", 0, 0, force: true);
-                await session.ConnectAsync(creds.Login, creds.RefreshToken, ct);
+                await session.ConnectAsync(creds.AccountName, creds.RefreshToken, ct);
 
                 var cdn = new Client(session.SteamClient);
 

@@ -5,7 +5,6 @@ using System.IO;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using QuataTo.Config;
 using QuataTo.Services;
 
 namespace QuataTo.UI.ViewModels;
@@ -352,7 +351,7 @@ public partial class ModOrderViewModel : ObservableObject, IModal
             fetched[it.Id] = new WorkshopInfo(it.Title, it.PreviewUrl, it.CreatorName ?? "");
             return new ModSourceItemViewModel(it.Id,
                 string.IsNullOrEmpty(it.Title) ? "Без названия" : it.Title,
-                it.PreviewUrl, it.CreatorName ?? "", BuildWorkshopSub(it));
+                it.PreviewUrl, it.CreatorName ?? "", BuildWorkshopSub(it), noDetails: false);
         }).ToList();
 
         foreach (var (id, info) in fetched) _info[id] = info;
@@ -404,7 +403,7 @@ public partial class ModOrderViewModel : ObservableObject, IModal
                 _info.TryGetValue(m.Id, out var info);
                 return new ModSourceItemViewModel(m.Id,
                     string.IsNullOrEmpty(info?.Title) ? "Мод " + m.Id : info!.Title,
-                    info?.Preview, info?.Author ?? "", m.Id + " · " + HumanBytes(m.SizeBytes));
+                    info?.Preview, info?.Author ?? "", m.Id + " · " + HumanBytes(m.SizeBytes), noDetails: false);
             }).ToList();
         }
         catch (Exception ex)
@@ -435,7 +434,7 @@ public partial class ModOrderViewModel : ObservableObject, IModal
             _extraError = null;
             _extraItems = mods.Select(m => new ModSourceItemViewModel(m.Path,
                     string.IsNullOrEmpty(m.Name) ? Path.GetFileName(m.Path) : m.Name, null, "",
-                    HumanBytes(m.SizeBytes) + " · " + m.Path, isExtra: true)).ToList();
+                    HumanBytes(m.SizeBytes) + " · " + m.Path, noDetails: true)).ToList();
         }
         catch (Exception ex)
         {

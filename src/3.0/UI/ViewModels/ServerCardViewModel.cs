@@ -1,6 +1,7 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using QuataTo.Models;
+using QuataTo.Services;
 
 namespace QuataTo.UI.ViewModels;
 
@@ -38,7 +39,7 @@ public partial class ServerCardViewModel : ObservableObject
         Kind = string.IsNullOrWhiteSpace(model.Kind) ? "conan" : model.Kind.ToLowerInvariant();
         Description = string.IsNullOrEmpty(model.ShortDescription) ? (model.Description ?? "") : model.ShortDescription!;
         IconUri = string.IsNullOrEmpty(model.IconUrl) ? null : "https://launcher-assets.example" + model.IconUrl;
-        EditionBadge = IsConan && model.Edition != ServerEdition.None ? model.Edition.ToString() : null;
+        EditionBadge = IsConan && model.Edition != GameEdition.Unknown ? model.Edition.ToString() : null;
         Address = IsConan && !string.IsNullOrEmpty(model.Ip) && model.GamePort > 0
             ? $"{model.Ip}:{model.GamePort}"
             : null;
@@ -69,7 +70,7 @@ public partial class ServerCardViewModel : ObservableObject
             if (s.Ping is int ms)
             {
                 PingText = $"{ms}ms";
-                PingLevel = ms < 100 ? PingLevel.Excellent : ms < 200 ? PingLevel.Good : PingLevel.Bad;
+                PingLevel = ms < 100 ? PingLevel.Good : ms < 200 ? PingLevel.Medium : PingLevel.Bad;
             }
             else
             {

@@ -27,8 +27,3 @@ public enum ServerStatus
 {
 	Loading, Online, Offline, Unknown,
 }
-
-public enum CleanupStage
-{
-	Planning, Error, Empty, NeedLogin, Confirm, Running,
-}

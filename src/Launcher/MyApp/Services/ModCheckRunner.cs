@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Net.Http;
 using QuataTo.Models;
 
@@ -40,7 +41,7 @@ public static class ModCheckRunner
             }
             return ModCheckResult.Simple(ModCheckState.Error, "Запуск через лаунчер недоступен");
         }
-        if (server.Edition == GameEdition.None)
+        if (server.Edition == GameEdition.Unknown)
             return server.Mods.Count == 0
                 ? ModCheckResult.Simple(ModCheckState.NoMods, "Модов нет")
                 : ModCheckResult.Simple(ModCheckState.Error, "Версия игры сервера не задана");
@@ -91,7 +92,7 @@ public static class ModCheckRunner
     {
         if (server.Mods.Count == 0)
             return new ModDownloadPlan("У сервера нет модов для скачивания", new(), "");
-        if (server.Edition == GameEdition.None)
+        if (server.Edition == GameEdition.Unknown)
             return new ModDownloadPlan("Версия игры сервера не задана", new(), "");
 
         string gamePath = config.GetPathForEdition(server.Edition);

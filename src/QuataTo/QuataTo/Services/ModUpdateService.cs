@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using QuataTo.Services.SteamKit;
 
 namespace QuataTo.Services;

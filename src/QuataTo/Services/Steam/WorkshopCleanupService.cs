@@ -51,7 +51,7 @@ namespace QuataTo.Services.Steam
             {
                 try
                 {
-                    subscribedIds = await EnumerateSubscribedIdsAsync(creds.Value.accountName, creds.Value.refreshToken, ct);
+                    subscribedIds = await EnumerateSubscribedIdsAsync(creds.Value.AccountName, creds.Value.RefreshToken, ct);
                     authed = true;
                 }
                 catch (Exception ex)
@@ -135,7 +135,7 @@ namespace QuataTo.Services.Steam
                     session = new AuthedSteamSession();
                     try
                     {
-                        await session.ConnectAsync(creds.accountName, creds.refreshToken, ct);
+                        await session.ConnectAsync(creds.AccountName, creds.RefreshToken, ct);
                     }
                     catch (Exception ex)
                     {
@@ -156,7 +156,7 @@ namespace QuataTo.Services.Steam
                     try
                     {
                         var ok = await session.SteamClient.Authentication.GenerateAccessTokenForAppAsync(
-                            new SteamID(steamId64), creds.refreshToken, allowRenewal: false);
+                            new SteamID(steamId64), creds.RefreshToken, allowRenewal: false);
                         accessToken = ok.AccessToken;
                         if (string.IsNullOrEmpty(accessToken)) throw new Exception("access_token пустой");
                     }

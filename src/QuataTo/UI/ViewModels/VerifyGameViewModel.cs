@@ -20,11 +20,11 @@ namespace QuataTo.UI.ViewModels;
 /// одной модалки (прогресс проверки → результат проверки → прогресс
 /// дозагрузки).
 /// </summary>
-public partial class VerifyGameViewModel : ObservableObject, UI.IModal
+public partial class VerifyGameViewModel : ObservableObject, IModal
 {
     private readonly AppServices _services;
     private readonly ToastsViewModel _toasts;
-    private readonly Action<UI.IModal> _close;
+    private readonly Action<IModal> _close;
     private readonly string _edition;
     private readonly bool _autoDownload;
     private CancellationTokenSource? _verifyCts;
@@ -56,7 +56,7 @@ public partial class VerifyGameViewModel : ObservableObject, UI.IModal
         ToastsViewModel toasts,
         string edition,
         bool autoDownload,
-        Action<UI.IModal> close,
+        Action<IModal> close,
         string? installPath = null)
     {
         _installPath = installPath;
@@ -892,6 +892,8 @@ public partial class VerifyGameViewModel : ObservableObject, UI.IModal
                         new(440901, "ConanSandbox\\Content\\Paks\\pakchunk0-WindowsNoEditor.pak", demoNeed, 0, DiffKind.Missing),
                     },
                     MissingBytes = demoNeed,
+                    WrongSizeBytes = 0,
+                    CorruptedBytes = 0,
                     OkFiles = 0,
                 };
                 _installPath = demo.GameRoot;
