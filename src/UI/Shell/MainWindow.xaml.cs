@@ -1,5 +1,8 @@
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Shell;
+using QuataTo.UI.Controls;
 
 namespace QuataTo.UI.Shell;
 
@@ -20,6 +23,13 @@ public partial class MainWindow : Window
         Vm.PlayPanel.MinimizeRequested += () => WindowState = WindowState.Minimized;
 
         Closed += (_, _) => _services.Dispose();
+    }
+
+    /// <summary>Клик по затемнению вокруг карточки (корень шаблона ModalCard) - как Esc.</summary>
+    private void OnModalBackdropClick(object sender, MouseButtonEventArgs e)
+    {
+        if (e.OriginalSource is Grid { TemplatedParent: ModalCard })
+            Vm.EscapeCommand.Execute(null);
     }
 
     /// <summary>Прогресс на кнопке в панели задач: 0..1 - Normal, null - убрать.</summary>
