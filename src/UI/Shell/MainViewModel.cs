@@ -314,8 +314,13 @@ public partial class MainViewModel : ObservableObject
 
     // ===== Игра =====
 
-    /// <summary>Ключ версии → редакция для проверки файлов ("conan-legacy" → "legacy", остальное - Enhanced).</summary>
-    private static string EditionOf(GameVersionInfo info) => info.Key == "conan-legacy" ? "legacy" : "enhanced";
+    /// <summary>Ключ версии → редакция для проверки файлов; у Dune её нет (VerifyGame покажет ошибку).</summary>
+    private static string EditionOf(GameVersionInfo info) => info.Key switch
+    {
+        GameVersionChecker.KeyLegacy => "legacy",
+        GameVersionChecker.KeyEnhanced => "enhanced",
+        _ => info.Key,
+    };
 
     private VerifyGameViewModel OpenVerify(string edition, bool autoDownload, string? installPath = null)
     {
