@@ -38,7 +38,7 @@ public class UpdateService : IDisposable
 
     public UpdateService()
     {
-        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        _http = new HttpClient(HttpUserAgent.CreateHandler()) { Timeout = TimeSpan.FromSeconds(15) };
         HttpUserAgent.Apply(_http);
     }
 

@@ -32,7 +32,7 @@ public class WorkshopBrowseService : IDisposable
 
     public WorkshopBrowseService()
     {
-        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        _http = new HttpClient(HttpUserAgent.CreateHandler()) { Timeout = TimeSpan.FromSeconds(15) };
         HttpUserAgent.Apply(_http);
     }
 

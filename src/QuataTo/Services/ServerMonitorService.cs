@@ -54,7 +54,7 @@ namespace QuataTo.Services
         public ServerMonitorService(ConfigService configService)
         {
             _configService = configService;
-            _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+            _httpClient = new HttpClient(HttpUserAgent.CreateHandler()) { Timeout = TimeSpan.FromSeconds(10) };
             HttpUserAgent.Apply(_httpClient);
         }
 

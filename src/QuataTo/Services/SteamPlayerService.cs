@@ -24,7 +24,7 @@ namespace QuataTo.Services
 
         public SteamPlayerService()
         {
-            _http = new HttpClient
+            _http = new HttpClient(HttpUserAgent.CreateHandler())
             {
                 Timeout = TimeSpan.FromSeconds(6),
             };

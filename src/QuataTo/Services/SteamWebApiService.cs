@@ -29,7 +29,7 @@ namespace QuataTo.Services
 
         public SteamWebApiService()
         {
-            _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+            _http = new HttpClient(HttpUserAgent.CreateHandler()) { Timeout = TimeSpan.FromSeconds(30) };
             HttpUserAgent.Apply(_http);
         }
 

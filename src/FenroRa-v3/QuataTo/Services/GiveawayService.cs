@@ -12,7 +12,7 @@ public class GiveawayService : IDisposable
 
     public GiveawayService()
     {
-        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        _http = new HttpClient(HttpUserAgent.CreateHandler()) { Timeout = TimeSpan.FromSeconds(10) };
         HttpUserAgent.Apply(_http);
     }
 

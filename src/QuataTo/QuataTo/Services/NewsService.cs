@@ -31,7 +31,7 @@ public class NewsService : IDisposable
 
     public NewsService()
     {
-        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        _http = new HttpClient(HttpUserAgent.CreateHandler()) { Timeout = TimeSpan.FromSeconds(10) };
         HttpUserAgent.Apply(_http);
     }
 

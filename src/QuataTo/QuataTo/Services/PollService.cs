@@ -36,7 +36,7 @@ public class PollService : IDisposable
 
     public PollService()
     {
-        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        _http = new HttpClient(HttpUserAgent.CreateHandler()) { Timeout = TimeSpan.FromSeconds(10) };
         HttpUserAgent.Apply(_http);
     }
 

@@ -184,7 +184,7 @@ namespace QuataTo.Services.Steam
                         UseCookies = true,
                         AutomaticDecompression = DecompressionMethods.All
                     };
-                    http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(15) };
+                    http = new HttpClient(HttpUserAgent.CreateHandler(handler)) { Timeout = TimeSpan.FromSeconds(15) };
                     HttpUserAgent.Apply(http);
                     http.DefaultRequestHeaders.Referrer = new Uri($"https://steamcommunity.com/profiles/{steamId64}/myworkshopfiles/?browsefilter=mysubscriptions");
                     http.DefaultRequestHeaders.Add("Origin", "https://steamcommunity.com");
