@@ -2,7 +2,7 @@
 // endpoints it calls and the game servers' A2S_INFO replies. It is NOT the real services:
 // every answer is read from a data folder (layout in README.md), and only what the
 // launcher asks is answered (anything else is 404; a known path whose data file is
-// missing is 500). Point the launcher at it with QUATATO_API_BASE=http://127.0.0.1:<port>.
+// missing is 500, except collections.json and profiles.json, which count as empty). Point the launcher at it with QUATATO_API_BASE=http://127.0.0.1:<port>.
 //
 //   dotnet WebStandIn.dll <port> <data folder>
 //
@@ -83,8 +83,9 @@ async Task Handle(HttpListenerContext ctx)
         case "/ISteamRemoteStorage/GetPublishedFileDetails/v1/":
         {
             int.TryParse(form["itemcount"], out var n);
+            var workshop = Items("workshop.json").ToList();
             var list = Enumerable.Range(0, n).Select(i => form[$"publishedfileids[{i}]"]).Select(id =>
-                Items("workshop.json").FirstOrDefault(x => (string?)x["id"] == id) is { } it
+                workshop.FirstOrDefault(x => (string?)x["id"] == id) is { } it
                     ? new JsonObject
                     {
                         ["publishedfileid"] = id, ["result"] = 1, ["title"] = (string?)it["title"],
@@ -197,5 +198,5 @@ IEnumerable<JsonNode> Items(string name) => JsonNode.Parse(Read(name))!.AsArray(
 JsonArray Take(IEnumerable<JsonNode> items, string? limit) => Json(int.TryParse(limit, out var n) ? items.Take(n) : items);
 JsonNode? Collection(string? id) => Load("collections.json")?[id ?? ""];
 IEnumerable<string> Children(JsonNode col) => (col["children"] as JsonArray ?? []).Select(c => (string)c!);
-string? Pin() => File.Exists(Path.Combine(data, "parental-pin.txt")) ? File.ReadAllText(Path.Combine(data, "parental-pin.txt")).Trim() : null;
+string? Pin() => File.Exists(Path.Combine(data, "parental-pin.txt")) ? Read("parental-pin.txt").Trim() : null;
 static JsonArray Json<T>(IEnumerable<T> items) => new(items.Select(i => i is JsonNode n ? n.DeepClone() : JsonValue.Create(i)).ToArray());
