@@ -289,6 +289,8 @@ sealed class SteamStandInData : IDisposable
         Accounts("""{"name":"alice","password":"pw","steamId":76561197960287930}""");
     }
 
+    public TestEnv Env => _env;
+
     /// Папка вне данных стенда (игра и т.п.).
     public string Dir(string name) => _env.Dir(name);
 

@@ -13,9 +13,10 @@ public sealed class WebStandInHost : IDisposable
     public string Data { get; }
 
     /// files: имя файла в папке данных → объект (пишется как JSON) или byte[].
-    public WebStandInHost(TestEnv env, Dictionary<string, object> files)
+    /// data — папка данных (по умолчанию web/ в env), например общая со стендом Steam.
+    public WebStandInHost(TestEnv env, Dictionary<string, object> files, string? data = null)
     {
-        Data = env.Dir("web");
+        Data = data ?? env.Dir("web");
         foreach (var (name, content) in files) Write(name, content);
         var port = FreePort(SocketType.Stream, ProtocolType.Tcp);
         _proc = Process.Start(new ProcessStartInfo("dotnet")
