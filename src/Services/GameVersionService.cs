@@ -133,7 +133,8 @@ namespace QuataTo.Services
         {
             try
             {
-                var common = Directory.GetParent(Path.GetFullPath(gamePath).TrimEnd('\\', '/'));
+                string gameDir = Path.GetFullPath(gamePath).TrimEnd('\\', '/');
+                var common = Directory.GetParent(gameDir);
                 var steamapps = common?.Parent;
                 if (steamapps is null) return null;
                 var acf = Path.Combine(steamapps.FullName, $"appmanifest_{appId}.acf");
@@ -147,7 +148,7 @@ namespace QuataTo.Services
                 }
 
                 string? installDir = Value("installdir");
-                if (installDir != null && !string.Equals(installDir, Path.GetFileName(Path.GetFullPath(gamePath).TrimEnd('\\', '/')),
+                if (installDir != null && !string.Equals(installDir, Path.GetFileName(gameDir),
                         StringComparison.OrdinalIgnoreCase))
                     return null;
                 string betaKey = Value("BetaKey") ?? "";
