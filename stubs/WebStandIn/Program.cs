@@ -56,6 +56,7 @@ async Task Handle(HttpListenerContext ctx)
     }
     ctx.Response.StatusCode = r.code;
     ctx.Response.ContentType = r.type;
+    ctx.Response.ContentLength64 = r.body.Length; // как настоящий сервер: по длине клиент считает прогресс
     await ctx.Response.OutputStream.WriteAsync(r.body);
     ctx.Response.Close();
 }

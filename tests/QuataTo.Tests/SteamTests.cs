@@ -47,6 +47,26 @@ public class SteamTests
     }
 
     [Fact]
+    public async Task ModDownload_ItemWithFileUrl_ComesOverHttpFromWebStandIn()
+    {
+        using var steam = new SteamStandInData();
+        steam.App(440900);
+        steam.Write("workshop/222/file_url.txt", "https://steamusercontent.example/downloads/222.pak");
+        var pak = "pak over http"u8.ToArray();
+        using var web = new WebStandInHost(steam.Env, new() { ["downloads/222.pak"] = pak });
+        var modsDir = steam.Dir("mods");
+
+        var updater = new ModUpdateService(new SteamPlayerService());
+        UpdateResult? result = null;
+        updater.OnCompleted += r => result = r;
+        await updater.StartAsync(ModCheckRunner.ConanAppId,
+            new[] { new ModToDownload(222, "m", pak.Length, DateTime.UtcNow, "", "") }, modsDir);
+
+        Assert.Equal(new long[] { 222 }, result!.Succeeded);
+        Assert.Equal(pak, File.ReadAllBytes(Path.Combine(modsDir, "222.pak")));
+    }
+
+    [Fact]
     public async Task ModDownload_TryCancel_GivesCancelledResult()
     {
         using var steam = new SteamStandInData();

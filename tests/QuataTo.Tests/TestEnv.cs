@@ -34,6 +34,12 @@ public sealed class TestEnv : IDisposable
     }
 }
 
+/// IProgress без контекста синхронизации: отчёт приходит сразу, в потоке вызова.
+public sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
+}
+
 /// Игровой сервер для тестов: отвечает на A2S_INFO на 127.0.0.1 (с challenge, как настоящий).
 public sealed class A2sResponder : IDisposable
 {

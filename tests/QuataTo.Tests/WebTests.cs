@@ -135,7 +135,9 @@ public class WebTests
 
         try
         {
-            Assert.Equal(exe, File.ReadAllBytes(await update.DownloadAsync(release, null)));
+            (long recv, long? total) last = default;
+            Assert.Equal(exe, File.ReadAllBytes(await update.DownloadAsync(release, new SyncProgress<(long, long?)>(p => last = p))));
+            Assert.Equal((exe.LongLength, (long?)exe.Length), last); // длина известна - есть проценты
             var wrongHash = new LauncherReleaseInfo { Version = release.Version, Url = release.Url, Sha256 = new string('0', 64) };
             await Assert.ThrowsAsync<Exception>(() => update.DownloadAsync(wrongHash, null));
             Assert.False(File.Exists(UpdateService.NewExePath));

@@ -68,7 +68,7 @@ public partial class MainViewModel : ObservableObject
 
         PlayPanel.OpenSettingsRequested += target => OpenSettingsAt(target);
         PlayPanel.ShowOutdatedRequested += OpenGameOutdated;
-        PlayPanel.UpdateGameRequested += info => OpenVerify(EditionOf(info), autoDownload: true).Start();
+        PlayPanel.UpdateGameRequested += UpdateGame;
         SteamAccount.LoginRequested += OpenLogin;
         Banners.OpenNewsRequested += () =>
         {
@@ -314,13 +314,20 @@ public partial class MainViewModel : ObservableObject
 
     // ===== Игра =====
 
-    /// <summary>Ключ версии → редакция для проверки файлов; у Dune её нет (VerifyGame покажет ошибку).</summary>
-    private static string EditionOf(GameVersionInfo info) => info.Key switch
+    /// <summary>Ключ версии → редакция для проверки файлов; у Dune её нет (null).</summary>
+    private static string? EditionOf(GameVersionInfo info) => info.Key switch
     {
         GameVersionChecker.KeyLegacy => "legacy",
         GameVersionChecker.KeyEnhanced => "enhanced",
-        _ => info.Key,
+        _ => null,
     };
+
+    /// <summary>«Обновить игру»: проверка и дозагрузка файлов редакции; для Dune - только ошибка.</summary>
+    private void UpdateGame(GameVersionInfo info)
+    {
+        if (EditionOf(info) is { } edition) OpenVerify(edition, autoDownload: true).Start();
+        else Toasts.ShowError("Неизвестная редакция игры: " + info.Key);
+    }
 
     private VerifyGameViewModel OpenVerify(string edition, bool autoDownload, string? installPath = null)
     {
@@ -349,7 +356,7 @@ public partial class MainViewModel : ObservableObject
                 PlayPanel.LaunchNow();
             },
             ignore: (key, build) => Services.GameVersions.IgnoreMismatch(key, build),
-            update: i => OpenVerify(EditionOf(i), autoDownload: true).Start()));
+            update: UpdateGame));
     }
 
     private UpdatePromptViewModel OpenUpdatePrompt(LauncherReleaseInfo release)

@@ -184,7 +184,7 @@ public class SteamKitDownloader
         string partPath = finalPath + ".part";
         if (File.Exists(partPath)) File.Delete(partPath);
 
-        using var http = new HttpClient();
+        using var http = new HttpClient(HttpUserAgent.CreateHandler());
         using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
 

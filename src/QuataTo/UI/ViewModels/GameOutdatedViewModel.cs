@@ -33,7 +33,7 @@ namespace QuataTo.UI.ViewModels
         }
 
         public string GameTitle => _info.Title;
-        public string LocalBuildLabel => string.IsNullOrEmpty(_info.LocalBuildId) ? "сборка" : "дата";
+        public string LocalBuildLabel => string.IsNullOrEmpty(_info.LocalBuildId) ? "дата" : "сборка";
         public string LocalBuildId => _info.LocalBuildId;
         public string LocalDate => FormatDate(_info.LocalUpdatedUtc);
         public string ServerBuildId => _info.ServerBuildId;

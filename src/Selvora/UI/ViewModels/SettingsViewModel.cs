@@ -448,7 +448,8 @@ public partial class SettingsViewModel : ObservableObject, IModal
         try
         {
             foreach (var p in Process.GetProcessesByName("ConanSandbox")
-                .Concat(Process.GetProcessesByName("ConanSandbox_BE")).ToList())
+                .Concat(Process.GetProcessesByName("ConanSandbox_BE"))
+                .Concat(Process.GetProcessesByName("ConanSandbox-Win64-Shipping")).ToList())
             {
                 p.Kill();
                 p.WaitForExit(5000);
