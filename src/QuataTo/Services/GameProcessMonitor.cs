@@ -15,7 +15,7 @@ public class GameProcessMonitor : IDisposable
     bool _lastState;
     bool _disposed;
 
-    static readonly string[] ProcessNames = new[]
+    public static readonly string[] ProcessNames = new[]
     {
         "ConanSandbox", "ConanSandbox_BE", "ConanSandbox-Win64-Shipping"
     };

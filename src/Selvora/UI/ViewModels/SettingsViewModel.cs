@@ -447,9 +447,7 @@ public partial class SettingsViewModel : ObservableObject, IModal
         if (!await _confirm("Принудительно закрыть игру? Несохраненный прогресс будет потерян.", "Закрыть игру")) return;
         try
         {
-            foreach (var p in Process.GetProcessesByName("ConanSandbox")
-                .Concat(Process.GetProcessesByName("ConanSandbox_BE"))
-                .Concat(Process.GetProcessesByName("ConanSandbox-Win64-Shipping")).ToList())
+            foreach (var p in GameProcessMonitor.ProcessNames.SelectMany(Process.GetProcessesByName).ToList())
             {
                 p.Kill();
                 p.WaitForExit(5000);
