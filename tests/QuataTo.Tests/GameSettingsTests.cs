@@ -39,18 +39,18 @@ public class GameSettingsTests
     }
 
     [Fact]
-    public void AaPreset_KeepsKeysTheUserAlreadySet()
+    public void AaPreset_SwitchesFromTheOneAppliedBefore()
     {
         using var env = new TestEnv();
         var svc = new GameSettingsService(env.Dir("Conan Exiles"));
-        Directory.CreateDirectory(Path.GetDirectoryName(svc.EngineIniPath(false))!);
-        File.WriteAllText(svc.EngineIniPath(false), "[SystemSettings]\nTemporalAASamples=16\n");
 
         svc.ApplyClearAA();
+        svc.ApplyStandardAA();
 
         var ini = File.ReadAllText(svc.EngineIniPath(false));
-        Assert.Contains("TemporalAASamples=16", ini);
-        Assert.Contains("TemporalAACurrentFrameWeight=0.25", ini);
+        Assert.Contains("TemporalAASamples=8", ini);
+        Assert.Contains("TemporalAAFilterSize=1.00", ini);
+        Assert.DoesNotContain("TemporalAASamples=2", ini);
         Assert.False(new GameSettingsService(env.Dir("none")).ApplyNetworkSettings()); // нет BaseEngine.ini
     }
 }

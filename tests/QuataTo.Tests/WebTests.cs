@@ -52,6 +52,14 @@ public class WebTests
         Assert.True(monitor.IsFromCache);
         Assert.Equal(new[] { "Main", "Quiet", "Dune" }, servers.Select(s => s.Name));
         Assert.False(servers.Single(s => s.Kind == "dune").IsOnline); // «онлайн» из кэша не показываем
+
+        web.Write("servers.json", "<html>502 Bad Gateway</html>"u8.ToArray()); // HTTP 200, но не JSON
+        monitor = new ServerMonitorService(new ConfigService());
+        servers = await monitor.LoadConfigAsync();
+        monitor.Stop();
+        Assert.Contains("Не удалось разобрать", monitor.LastLoadError);
+        Assert.True(monitor.IsFromCache);
+        Assert.Equal(new[] { "Main", "Quiet", "Dune" }, servers.Select(s => s.Name));
     }
 
     [Fact]
@@ -191,7 +199,7 @@ public class WebTests
                 ["900"] = new { children = new[] { "102", "101" } },
                 ["901"] = new { children = new[] { "103", "101" }, mature = true }, // API без детей, только страница
             },
-            ["profiles.json"] = new Dictionary<string, object> { ["7656"] = new { name = "Автор", avatar = "http://127.0.0.1/a.jpg" } },
+            ["profiles.json"] = "{"u8.ToArray(), // сбой сайта: HTTP 500
         });
         using var api = new SteamWebApiService();
 
@@ -206,6 +214,8 @@ public class WebTests
         Assert.False(files[555].Available);
 
         using var players = new SteamPlayerService();
+        Assert.Null(await players.GetPlayerNameAsync("7656"));
+        web.Write("profiles.json", new Dictionary<string, object> { ["7656"] = new { name = "Автор", avatar = "http://127.0.0.1/a.jpg" } });
         Assert.Equal("Автор", await players.GetPlayerNameAsync("7656"));
         Assert.Equal("http://127.0.0.1/a.jpg", (await players.GetProfileAsync("7656"))!.AvatarUrl);
         Assert.Null(await players.GetPlayerNameAsync("1"));

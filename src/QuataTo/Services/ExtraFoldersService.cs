@@ -30,7 +30,8 @@ public static class ExtraFoldersService
 
         try
         {
-            foreach (var file in Directory.EnumerateFiles(folder, "*.pak", SearchOption.AllDirectories))
+            foreach (var file in Directory.EnumerateFiles(folder, "*.pak",
+                         new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
             {
                 try
                 {

@@ -74,7 +74,9 @@ public static class GameLaunchService
         }
         else
         {
-            ModListService.WriteModList(gamePath, Array.Empty<long>(), null);
+            var cleared = ModListService.WriteModList(gamePath, Array.Empty<long>(), null);
+            if (!cleared.Success)
+                return "Ошибка модов: " + cleared.Error;
         }
 
         if (server.Edition == GameEdition.Enhanced)

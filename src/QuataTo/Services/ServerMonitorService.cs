@@ -129,15 +129,12 @@ namespace QuataTo.Services
                 Debug.WriteLine($"[LoadConfig] ERROR: {ex.GetType().Name}: {ex.Message}");
             }
 
-            if (freshJson != null)
-            {
-                // Свежий список весь без обмана: игроки/онлайн посчитает UpdateAllServersAsync.
-                if (TryApplyServersFromJson(freshJson, isFromCache: false))
-                    TrySaveCache(freshJson);
-            }
+            // Свежий список весь без обмана: игроки/онлайн посчитает UpdateAllServersAsync.
+            if (freshJson != null && TryApplyServersFromJson(freshJson, isFromCache: false))
+                TrySaveCache(freshJson);
             else
             {
-                // Сайт недоступен: пробуем кэш, потом встроенную копию.
+                // Сайт недоступен или ответил не списком: пробуем кэш, потом встроенную копию.
                 if (TryLoadCache() is var (cachedJson, savedAt))
                 {
                     Debug.WriteLine($"[LoadConfig] Falling back to cache from {savedAt:o}");

@@ -47,13 +47,13 @@ namespace QuataTo.Services
                     var raw = match.Groups["name"].Value.Trim();
                     if (!string.IsNullOrEmpty(raw)) name = raw;
                 }
+                _cache[steamId64] = name!;   // сбой сети не кэшируем: следующий запрос спросит снова
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 System.Diagnostics.Debug.WriteLine($"[SteamPlayer] {steamId64} lookup failed: {ex.Message}");
             }
 
-            _cache[steamId64] = name!;
             return name;
         }
 

@@ -643,9 +643,12 @@ namespace QuataTo.Services.Steam
                 long? curDisplay = null)
             {
                 long nowMs = Environment.TickCount64;
-                if (!force && lastReportMs >= 0 && nowMs - lastReportMs < 100)
-                    return;
-                lastReportMs = nowMs;
+                lock (speedSamples)   // зовут сразу шесть потоков закачки кусков
+                {
+                    if (!force && lastReportMs >= 0 && nowMs - lastReportMs < 100)
+                        return;
+                    lastReportMs = nowMs;
+                }
 
                 double speed = 0;
                 lock (speedSamples)

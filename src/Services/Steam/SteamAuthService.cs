@@ -93,6 +93,7 @@ public class SteamAuthService : IDisposable
         {
             var client = CreateClient();
             var pump = new CallbackPump(client);
+            UiAuthenticator? authenticator = null;
             try
             {
                 Debug.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] [SteamAuth] Credential login START for '{username}'");
@@ -102,7 +103,7 @@ public class SteamAuthService : IDisposable
                 await ConnectAsync(client, pump, ct);
                 Debug.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] [SteamAuth] Connected");
 
-                var authenticator = new UiAuthenticator(this);
+                authenticator = new UiAuthenticator(this);
                 _currentAuthenticator = authenticator;
 
                 SetState(SteamAuthState.AwaitingCredentials);
@@ -129,7 +130,8 @@ public class SteamAuthService : IDisposable
             catch (OperationCanceledException)
             {
                 Debug.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] [SteamAuth] Credential login cancelled");
-                SetState(SteamAuthState.LoggedOut);
+                if (_loginCts == null || _loginCts.Token == ct)   // новая попытка входа уже идёт — её состояние не трогаем
+                    SetState(SteamAuthState.LoggedOut);
             }
             catch (Exception ex)
             {
@@ -140,7 +142,7 @@ public class SteamAuthService : IDisposable
             finally
             {
                 _currentSession = null;
-                _currentAuthenticator = null;
+                if (_currentAuthenticator == authenticator) _currentAuthenticator = null;
                 try { client.Disconnect(); } catch { }
                 pump.Stop();
             }
@@ -191,7 +193,8 @@ public class SteamAuthService : IDisposable
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     Debug.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] [SteamAuth] QR login cancelled by user");
-                    SetState(SteamAuthState.LoggedOut);
+                    if (_loginCts == null || _loginCts.Token == ct)   // новая попытка входа уже идёт — её состояние не трогаем
+                        SetState(SteamAuthState.LoggedOut);
                 }
                 catch (Exception ex) when (ex is AsyncJobFailedException || ex is OperationCanceledException)
                 {

@@ -455,6 +455,7 @@ public partial class ModOrderViewModel : ObservableObject, IModal
     {
         if (src == Source) return;
         Source = src;
+        IsSourceLoading = src == "workshop" ? _workshopLoading : src == "local" ? _localLoading : _extraLoading;
         if (src == "workshop")
         {
             RenderSource();

@@ -129,13 +129,13 @@ public class GameSettingsService
                 new KeyValuePair<string, string>("TemporalAASamples",
                     samples.ToString(c)),
                 new KeyValuePair<string, string>("TemporalAACurrentFrameWeight",
-                    frameWeight.ToString("0.00", c)),
+                    frameWeight.ToString("0.00#", c)),
                 new KeyValuePair<string, string>("TemporalAAFilterSize",
                     filterSize.ToString("0.00", c)),
                 new KeyValuePair<string, string>("TemporalAACatmullRom",
                     catmullRom.ToString(c)),
             },
-            overwrite: false);
+            overwrite: true);
     }
 
     private static void SetWritable(string path)

@@ -31,6 +31,7 @@ public class SteamKitDownloader
     private readonly ConcurrentDictionary<(uint, string), string?> _cdnAuthTokens = new();
 
     private IReadOnlyCollection<SteamKit2.CDN.Server>? _cdnServers;
+    private uint _cdnServersAppId;
 
     private const int ParallelChunks = 6;
     private const int CdnHostPoolSize = 8;
@@ -323,16 +324,16 @@ public class SteamKitDownloader
             var cb = await _session.Invoke(() => _session.SteamContent.GetCDNAuthToken(appId, depotId, host));
             if (cb.Result == EResult.OK && !string.IsNullOrEmpty(cb.Token))
                 token = cb.Token;
+            _cdnAuthTokens[key] = token;   // сбой запроса не кэшируем — в следующий раз спросим снова
         }
         catch (Exception ex) { Debug.WriteLine($"[Download] GetCDNAuthToken failed for {host}/depot {depotId}: {ex.Message}"); }
 
-        _cdnAuthTokens[key] = token;
         return token;
     }
 
     private async Task<IReadOnlyCollection<SteamKit2.CDN.Server>> GetCdnServersAsync(uint appId, CancellationToken ct)
     {
-        if (_cdnServers != null && _cdnServers.Count > 0)
+        if (_cdnServers != null && _cdnServers.Count > 0 && _cdnServersAppId == appId)
             return _cdnServers;
 
         var result = await _session.Invoke(() => _session.SteamContent.GetServersForSteamPipe(_session.CellId));
@@ -360,6 +361,7 @@ public class SteamKitDownloader
         Debug.WriteLine($"[Download] CDN cell={cellStr}, {filtered.Count} usable of {allServers.Count} returned");
 
         _cdnServers = filtered;
+        _cdnServersAppId = appId;
         return _cdnServers;
     }
 }

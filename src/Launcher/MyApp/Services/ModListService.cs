@@ -54,7 +54,8 @@ public static class ModListService
         int total = workshopIds.Count + (localPaths?.Count ?? 0);
         if (total == 0)
         {
-            File.WriteAllText(modlistPath, string.Empty);
+            try { File.WriteAllText(modlistPath, string.Empty); }
+            catch (Exception ex) { return Fail("Не удалось записать modlist.txt: " + ex.Message); }
             return new ModListResult { Success = true };
         }
 

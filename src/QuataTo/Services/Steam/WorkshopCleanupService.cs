@@ -137,6 +137,11 @@ namespace QuataTo.Services.Steam
                     {
                         await session.ConnectAsync(creds.AccountName, creds.RefreshToken, ct);
                     }
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                    {
+                        session.Dispose();
+                        throw;
+                    }
                     catch (Exception ex)
                     {
                         session.Dispose();

@@ -389,7 +389,7 @@ public partial class SettingsViewModel : ObservableObject, IModal
                 return;
             }
 
-            int deletedCount = 0;
+            int deletedCount = 0, failedCount = 0;
             foreach (var gamePath in paths)
             {
                 var internalRoot = GameDetectionService.GetInternalRoot(gamePath!);
@@ -414,11 +414,14 @@ public partial class SettingsViewModel : ObservableObject, IModal
                     catch (Exception ex)
                     {
                         Debug.WriteLine($"[RepairGame] Failed to delete {filePath}: {ex.Message}");
+                        failedCount++;
                     }
                 }
             }
 
-            if (deletedCount > 0)
+            if (failedCount > 0)
+                _toasts.ShowError($"Не удалось удалить файлов: {failedCount} (удалено: {deletedCount})");
+            else if (deletedCount > 0)
                 _toasts.ShowNotification($"Удалено файлов: {deletedCount}. Перезапустите игру.");
             else
                 _toasts.ShowNotification("Файлы кеша модов не найдены (уже чисто)");
@@ -448,6 +451,7 @@ public partial class SettingsViewModel : ObservableObject, IModal
         try
         {
             foreach (var p in GameProcessMonitor.ProcessNames.SelectMany(Process.GetProcessesByName).ToList())
+            using (p)
             {
                 p.Kill();
                 p.WaitForExit(5000);

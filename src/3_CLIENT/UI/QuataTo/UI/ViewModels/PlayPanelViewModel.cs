@@ -298,6 +298,7 @@ public partial class PlayPanelViewModel : ObservableObject
         }
         else if (r.Cancelled)
         {
+            _launchAfterModsUpdate = false;           // отменённая загрузка не должна запустить игру позже
             _toasts.ShowNotification(bad > 0 ? $"Отменено. Скачано: {ok}, не скачано: {bad}" : "Загрузка отменена");
         }
         else if (bad > 0)
