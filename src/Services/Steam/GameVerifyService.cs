@@ -643,16 +643,12 @@ namespace QuataTo.Services.Steam
                 long? curDisplay = null)
             {
                 long nowMs = Environment.TickCount64;
+                double speed = 0;
                 lock (speedSamples)   // зовут сразу шесть потоков закачки кусков
                 {
                     if (!force && lastReportMs >= 0 && nowMs - lastReportMs < 100)
                         return;
                     lastReportMs = nowMs;
-                }
-
-                double speed = 0;
-                lock (speedSamples)
-                {
                     DateTime now = DateTime.UtcNow;
                     speedSamples.Enqueue((now, bytesDoneAll + curDone));
                     while (speedSamples.Count > 1 && (now - speedSamples.Peek().time).TotalSeconds > 3)

@@ -130,7 +130,7 @@ public class SteamAuthService : IDisposable
             catch (OperationCanceledException)
             {
                 Debug.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] [SteamAuth] Credential login cancelled");
-                if (_loginCts == null || _loginCts.Token == ct)   // новая попытка входа уже идёт — её состояние не трогаем
+                if (_loginCts is not { } current || current.Token == ct)   // новая попытка входа уже идёт — её состояние не трогаем
                     SetState(SteamAuthState.LoggedOut);
             }
             catch (Exception ex)
@@ -193,7 +193,7 @@ public class SteamAuthService : IDisposable
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     Debug.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] [SteamAuth] QR login cancelled by user");
-                    if (_loginCts == null || _loginCts.Token == ct)   // новая попытка входа уже идёт — её состояние не трогаем
+                    if (_loginCts is not { } current || current.Token == ct)   // новая попытка входа уже идёт — её состояние не трогаем
                         SetState(SteamAuthState.LoggedOut);
                 }
                 catch (Exception ex) when (ex is AsyncJobFailedException || ex is OperationCanceledException)
