@@ -561,12 +561,12 @@ namespace QuataTo.Services
             {
                 try
                 {
-                    using var server = new SteamQuery.GameServer(host, queryPort, System.Net.Sockets.AddressFamily.InterNetwork);
-                    server.SendTimeout = TimeSpan.FromSeconds(3);
-                    server.ReceiveTimeout = TimeSpan.FromSeconds(3);
-                    server.Initialize();
+                    using var query = new SteamQuery.GameServer(host, queryPort, System.Net.Sockets.AddressFamily.InterNetwork);
+                    query.SendTimeout = TimeSpan.FromSeconds(3);
+                    query.ReceiveTimeout = TimeSpan.FromSeconds(3);
+                    query.Initialize();
                     var sw = System.Diagnostics.Stopwatch.StartNew();
-                    var i = server.GetInformation();
+                    var i = query.GetInformation();
                     sw.Stop();
                     return (i, sw.ElapsedMilliseconds, (Exception?)null);
                 }

@@ -11,7 +11,7 @@ namespace QuataTo.Services
 
     public class SteamPlayerService : IDisposable
     {
-        private static readonly Regex SteamIdRegex = new(
+        private static readonly Regex PlayerNameRegex = new(
             @"<steamID>\s*(?:<!\[CDATA\[)?(?<name>.*?)(?:\]\]>)?\s*</steamID>",
             RegexOptions.Compiled | RegexOptions.Singleline);
 
@@ -41,7 +41,7 @@ namespace QuataTo.Services
             {
                 var url = $"https://steamcommunity.com/profiles/{steamId64}/?xml=1";
                 var xml = await _http.GetStringAsync(url, ct);
-                var match = SteamIdRegex.Match(xml);
+                var match = PlayerNameRegex.Match(xml);
                 if (match.Success)
                 {
                     var raw = match.Groups["name"].Value.Trim();
@@ -68,7 +68,7 @@ namespace QuataTo.Services
                 string? name = null;
                 string? avatar = null;
 
-                var nameMatch = SteamIdRegex.Match(xml);
+                var nameMatch = PlayerNameRegex.Match(xml);
                 if (nameMatch.Success)
                 {
                     var raw = nameMatch.Groups["name"].Value.Trim();

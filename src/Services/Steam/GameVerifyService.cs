@@ -690,7 +690,7 @@ namespace QuataTo.Services.Steam
                 // so each pair is fetched only once.
                 var cdnAuthTokens = new ConcurrentDictionary<(uint depotId, string host), string?>();
 
-                ArrayPool<byte> buffer = ArrayPool<byte>.Shared;
+                ArrayPool<byte> bufferPool = ArrayPool<byte>.Shared;
 
                 List<Server> hostPool = state.Servers.Take(CdnHostPoolSize).ToList();
                 if (hostPool.Count == 0)
@@ -707,9 +707,9 @@ namespace QuataTo.Services.Steam
                     string? tok = null;
                     try
                     {
-                        SteamContent.CDNAuthToken ct = await session.Invoke(() =>
+                        SteamContent.CDNAuthToken tokenReply = await session.Invoke(() =>
                             session.SteamContent.GetCDNAuthToken(state.AppId, depotId, host));
-                        if (ct.Result == EResult.OK) tok = ct.Token;
+                        if (tokenReply.Result == EResult.OK) tok = tokenReply.Token;
                     }
                     catch (Exception ex)
                     {
@@ -778,7 +778,7 @@ namespace QuataTo.Services.Steam
                             async (item, innerCt) =>
                             {
                                 (DepotManifest.ChunkData chunk, int chunkIndex) = item;
-                                byte[] buf = buffer.Rent((int)chunk.UncompressedLength);
+                                byte[] buf = bufferPool.Rent((int)chunk.UncompressedLength);
                                 try
                                 {
                                     int written = 0;
@@ -821,7 +821,7 @@ namespace QuataTo.Services.Steam
                                 }
                                 finally
                                 {
-                                    buffer.Return(buf);
+                                    bufferPool.Return(buf);
                                 }
                             });
                         }

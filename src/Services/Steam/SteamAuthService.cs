@@ -368,12 +368,12 @@ public class SteamAuthService : IDisposable
     private async Task ConnectAsync(SteamClient client, CallbackPump pump, CancellationToken ct)
     {
         var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var sub = pump.Manager.Subscribe<SteamClient.ConnectedCallback>(_ =>
+        var connectedSub = pump.Manager.Subscribe<SteamClient.ConnectedCallback>(_ =>
         {
             Debug.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] [SteamAuth] ConnectedCallback fired (remote={client.CurrentEndPoint})");
             tcs.TrySetResult(true);
         });
-        var sub2 = pump.Manager.Subscribe<SteamClient.DisconnectedCallback>(cb =>
+        var disconnectedSub = pump.Manager.Subscribe<SteamClient.DisconnectedCallback>(cb =>
         {
             var ep = client.CurrentEndPoint?.ToString() ?? "<no endpoint>";
             Debug.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] [SteamAuth] DisconnectedCallback fired (userInitiated={cb.UserInitiated}, endpoint={ep})");
@@ -395,8 +395,8 @@ public class SteamAuthService : IDisposable
         }
         finally
         {
-            sub?.Dispose();
-            sub2?.Dispose();
+            connectedSub?.Dispose();
+            disconnectedSub?.Dispose();
         }
     }
 

@@ -160,9 +160,9 @@ namespace QuataTo.Services.Steam
                     string accessToken;
                     try
                     {
-                        var ok = await session.SteamClient.Authentication.GenerateAccessTokenForAppAsync(
+                        var tokens = await session.SteamClient.Authentication.GenerateAccessTokenForAppAsync(
                             new SteamID(steamId64), creds.RefreshToken, allowRenewal: false);
-                        accessToken = ok.AccessToken;
+                        accessToken = tokens.AccessToken;
                         if (string.IsNullOrEmpty(accessToken)) throw new Exception("access_token пустой");
                     }
                     catch (Exception ex)

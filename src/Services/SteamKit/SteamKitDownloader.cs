@@ -247,10 +247,10 @@ public class SteamKitDownloader
                     int written = 0;
                     Exception? lastChunkEx = null;
                     const int ChunkAttempts = 4;
-                    for (int attemptCore = 0; attemptCore < ChunkAttempts; attemptCore++)
+                    for (int attempt = 0; attempt < ChunkAttempts; attempt++)
                     {
                         innerCt.ThrowIfCancellationRequested();
-                        var server = serverList[(chunkIndex + attemptCore) % serverList.Count];
+                        var server = serverList[(chunkIndex + attempt) % serverList.Count];
 
                         var authToken = await GetCdnAuthTokenAsync(appId, depotId, server.Host!, innerCt);
 

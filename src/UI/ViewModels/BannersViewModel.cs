@@ -133,19 +133,19 @@ namespace QuataTo.UI.ViewModels
         /// Только фрагменты с данными; нет данных → пустая строка.
         private static string FormatPrize(GiveawayItem g)
         {
-            var sb = new List<string>();
+            var parts = new List<string>();
             if (g.PrizeType == "manual")
             {
                 var note = (g.PrizeNote ?? "").Trim();
-                if (note.Length > 0) sb.Add(note);
+                if (note.Length > 0) parts.Add(note);
             }
             else if (g.PrizeAmount is > 0 && !string.IsNullOrEmpty(g.PrizeType))
             {
                 var typeRu = g.PrizeType == "wargm_bonus" ? "бонус wargm" : "приз";
-                sb.Add($"{g.PrizeAmount} × {typeRu}");
+                parts.Add($"{g.PrizeAmount} × {typeRu}");
             }
-            if (g.ParticipantsCount is int n) sb.Add($"{n} уч.");
-            return sb.Count > 0 ? "· " + string.Join(" · ", sb) : "";
+            if (g.ParticipantsCount is int n) parts.Add($"{n} уч.");
+            return parts.Count > 0 ? "· " + string.Join(" · ", parts) : "";
         }
 
         [RelayCommand]

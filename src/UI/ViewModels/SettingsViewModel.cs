@@ -325,11 +325,11 @@ public partial class SettingsViewModel : ObservableObject, IModal
     {
         try
         {
-            var (ent, vanilla, dune) = await Task.Run(GameDetectionService.AutoDetectGamePaths);
+            var (enhanced, legacy, dune) = await Task.Run(GameDetectionService.AutoDetectGamePaths);
             var found = new List<string>();
 
-            if (!string.IsNullOrEmpty(ent)) { SetConanPath(GameEdition.Enhanced, ent); found.Add("Enhanced"); }
-            if (!string.IsNullOrEmpty(vanilla)) { SetConanPath(GameEdition.Legacy, vanilla); found.Add("Legacy"); }
+            if (!string.IsNullOrEmpty(enhanced)) { SetConanPath(GameEdition.Enhanced, enhanced); found.Add("Enhanced"); }
+            if (!string.IsNullOrEmpty(legacy)) { SetConanPath(GameEdition.Legacy, legacy); found.Add("Legacy"); }
             if (!string.IsNullOrEmpty(dune))
             {
                 UpdateConfig(c => c.DunePath = dune);
@@ -398,9 +398,9 @@ public partial class SettingsViewModel : ObservableObject, IModal
                 var restartDataPath = Path.Combine(internalRoot, "ConanSandbox", "Saved", "ModRestartData.json");
 
                 // Delete each file separately so one failure doesn't stop the others
-                var filesToCheck = new[] { serverModListPath, cacheFilePath, restartDataPath };
+                var filesToDelete = new[] { serverModListPath, cacheFilePath, restartDataPath };
 
-                foreach (var filePath in filesToCheck)
+                foreach (var filePath in filesToDelete)
                 {
                     try
                     {

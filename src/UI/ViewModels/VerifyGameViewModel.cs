@@ -365,13 +365,13 @@ public partial class VerifyGameViewModel : ObservableObject, IModal
     /// </summary>
     private static long RequiredBytes(VerifyReport report)
     {
-        long fileSum = 0, largestManifest = 0;
+        long fileSum = 0, largestStartedFile = 0;
         foreach (var d in report.Diffs)
         {
             fileSum += Math.Max(0, d.ExpectedSize - d.ActualSize);
-            if (d.ActualSize > 0) largestManifest = Math.Max(largestManifest, d.ExpectedSize);
+            if (d.ActualSize > 0) largestStartedFile = Math.Max(largestStartedFile, d.ExpectedSize);
         }
-        return fileSum + largestManifest;
+        return fileSum + largestStartedFile;
     }
 
     /// <summary>
