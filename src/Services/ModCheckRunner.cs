@@ -49,7 +49,7 @@ public static class ModCheckRunner
         string gamePath = config.GetPathForEdition(server.Edition);
         string slot = server.Edition == GameEdition.Enhanced ? "enhanced" : "legacy";
 
-        if (GameDetectionService.GetEditionMismatchMessage(gamePath, server.Edition) is { } mismatch)
+        if (GameDetectionService.GetEditionMismatchMessage(gamePath, server.Edition) is not null)
             return ModCheckResult.Simple(ModCheckState.NoPath, "В папке для " + GameDetectionService.EditionLabel(server.Edition) + " установлена другая версия игры", slot);
 
         if (string.IsNullOrEmpty(gamePath) || !GameDetectionService.HasEdition(gamePath, server.Edition))

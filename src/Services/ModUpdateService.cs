@@ -203,13 +203,13 @@ public class ModUpdateService
                 catch (OperationCanceledException)
                 {
                     if (ct.IsCancellationRequested) throw;
-                    Debug.WriteLine($"[ModUpdate] Mod {mod.Id} ({mod.Title}) - stalled ({120}s silence)");
+                    Debug.WriteLine($"[ModUpdate] Mod {mod.Id} ({mod.Title}) - stalled (120s silence)");
                     result.Failed.Add(new UpdateFailure
                     {
                         Id = mod.Id,
                         Title = mod.Title,
                         PreviewUrl = mod.PreviewUrl,
-                        Error = $"Загрузка остановилась - {120} сек без прогресса. CDN или сеть."
+                        Error = $"Загрузка остановилась - 120 сек без прогресса. CDN или сеть."
                     });
                 }
                 catch (Exception ex)

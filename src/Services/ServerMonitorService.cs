@@ -554,10 +554,7 @@ namespace QuataTo.Services
 
             var endpoint = $"{host}:{queryPort} ({routeLabel})";
             var outer = Stopwatch.StartNew();
-            SteamQuery.Models.SteamQueryInformation? info = null;
-            long innerMs = 0;
-            Exception? ex = null;
-            (info, innerMs, ex) = await Task.Factory.StartNew(() =>
+            var (info, innerMs, ex) = await Task.Factory.StartNew(() =>
             {
                 try
                 {

@@ -78,7 +78,7 @@ public class UpdateService : IDisposable
                 return null;
             }
 
-            var info = new LauncherReleaseInfo
+            return new LauncherReleaseInfo
             {
                 Version = parsedVer,
                 Url = root.TryGetProperty("url", out var u) ? u.GetString() ?? "" : "",
@@ -87,7 +87,6 @@ public class UpdateService : IDisposable
                 VirusTotalUrl = root.TryGetProperty("virustotal_url", out var vt) ? vt.GetString() ?? "" : "",
                 Required = root.TryGetProperty("required", out var r) && r.ValueKind == JsonValueKind.True,
             };
-            return info;
         }
         catch (Exception ex)
         {

@@ -80,7 +80,7 @@ public class AuthedSteamSession : IDisposable
         var config = SteamConfiguration.Create(b =>
         {
             b.WithProtocolTypes(ProtocolTypes.WebSocket)
-             .WithCellID(66)  // RU cell
+             .WithCellID(SteamAuthService.CellIdEuropeanRussia)
              .WithServerListProvider(new SteamKit2.Discovery.FileStorageServerListProvider(cachePath));
         });
 
@@ -143,7 +143,7 @@ public class AuthedSteamSession : IDisposable
                 AccessToken = refreshToken,
                 // Persistent session.
                 ShouldRememberPassword = true,
-                LoginID = 0x004D524C,
+                LoginID = SteamAuthService.FendeDexLoginId,
             });
         }
         var r = await _loginTcs.Task.WaitAsync(TimeSpan.FromSeconds(15), ct);

@@ -921,13 +921,13 @@ namespace QuataTo.Services.Steam
         internal static bool IsRealGameFile(DepotManifest.FileData f)
         {
             // папки и пользовательские конфиги не проверяем
-            if (((EDepotFileFlag)f.Flags).HasFlag(EDepotFileFlag.Directory))
+            if (f.Flags.HasFlag(EDepotFileFlag.Directory))
                 return false;
 
-            if (((EDepotFileFlag)f.Flags).HasFlag(EDepotFileFlag.UserConfig))
+            if (f.Flags.HasFlag(EDepotFileFlag.UserConfig))
                 return false;
 
-            if (((EDepotFileFlag)f.Flags).HasFlag(EDepotFileFlag.VersionedUserConfig))
+            if (f.Flags.HasFlag(EDepotFileFlag.VersionedUserConfig))
                 return false;
 
             string name = f.FileName;

@@ -178,8 +178,7 @@ public class SteamAuthService : IDisposable
 
                     _currentSession = new LoginSession { Qr = qrSession };
 
-                    var qrUrl = qrSession.ChallengeURL;
-                    PublishQr(qrUrl);
+                    PublishQr(qrSession.ChallengeURL);
 
                     qrSession.ChallengeURLChanged = () =>
                     {
@@ -363,7 +362,7 @@ public class SteamAuthService : IDisposable
         return new SteamClient(config);
     }
 
-    const uint CellIdEuropeanRussia = 66;
+    internal const uint CellIdEuropeanRussia = 66;
 
     private async Task ConnectAsync(SteamClient client, CallbackPump pump, CancellationToken ct)
     {

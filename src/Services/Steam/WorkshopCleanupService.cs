@@ -326,7 +326,7 @@ namespace QuataTo.Services.Steam
                 {
                     var code = er.GetInt32();
                     // EResult 15 = AccessDenied (обычно означает неверный пин)
-                    if (code == 15) return "Семейный доступ: неверный пин-код";
+                    if (code == (int)EResult.AccessDenied) return "Семейный доступ: неверный пин-код";
                     return $"Разблокировка семейного доступа отклонена (eresult={code})";
                 }
                 return "Разблокировка семейного доступа отклонена Steam'ом";

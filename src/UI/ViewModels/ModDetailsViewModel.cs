@@ -206,12 +206,11 @@ public partial class ModDetailsViewModel : ObservableObject, IModal
         bool withDeps = false;
         if (missing.Count > 0)
         {
-            bool confirmed = await _confirm(
+            withDeps = await _confirm(
                 $"У мода есть {missing.Count} {(missing.Count == 1 ? "зависимость" : (missing.Count < 5 ? "зависимости" : "зависимостей"))}." +
                     "\nДобавить их перед этим модом?",
                 "Требуемые моды",
                 missing.Select(d => d.Title.StartsWith("Загрузка", StringComparison.Ordinal) ? $"Мод {d.Id}" : d.Title).ToList());
-            if (confirmed) withDeps = true;
         }
 
         if (withDeps)

@@ -234,7 +234,7 @@ public partial class PlayPanelViewModel : ObservableObject
             await CheckModsForCurrentAsync();
             return;
         }
-        _services.ModUpdate.StartAsync(440900, plan.Mods!, plan.ModsDir!);
+        _services.ModUpdate.StartAsync(ModCheckRunner.ConanAppId, plan.Mods!, plan.ModsDir!);
     }
 
     [RelayCommand]
