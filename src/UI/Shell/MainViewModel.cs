@@ -12,7 +12,7 @@ namespace QuataTo.UI.Shell;
 
 /// <summary>
 /// Главный экран: список серверов, панель запуска, шапка и стек модальных окон.
-/// Здесь сходятся все события моделей представления (SHELL.md §3).
+/// Здесь сходятся все события моделей представления.
 /// </summary>
 public partial class MainViewModel : ObservableObject
 {
@@ -79,7 +79,7 @@ public partial class MainViewModel : ObservableObject
 
     // ===== Запуск =====
 
-    /// <summary>Последовательность старта (SHELL.md §1, шаги 5-10).</summary>
+    /// <summary>Последовательность старта.</summary>
     public async Task StartAsync()
     {
         try

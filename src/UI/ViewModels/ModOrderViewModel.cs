@@ -11,7 +11,7 @@ namespace QuataTo.UI.ViewModels;
 
 /// <summary>
 /// Порядок подключения модов запуска + выбор из источников (каталог мастерской Steam, локальная папка Steam Workshop,
-/// дополнительные папки). Зеркало App\UI\ModOrderModal.ps1.
+/// дополнительные папки).
 /// </summary>
 public partial class ModOrderViewModel : ObservableObject, IModal
 {
