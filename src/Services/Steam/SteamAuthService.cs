@@ -130,7 +130,7 @@ public class SteamAuthService : IDisposable
             catch (OperationCanceledException)
             {
                 Debug.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] [SteamAuth] Credential login cancelled");
-                if (_loginCts is not { } current || current.Token == ct)   // новая попытка входа уже идёт — её состояние не трогаем
+                if (IsLatestLoginAttempt(ct))
                     SetState(SteamAuthState.LoggedOut);
             }
             catch (Exception ex)
@@ -192,7 +192,7 @@ public class SteamAuthService : IDisposable
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     Debug.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] [SteamAuth] QR login cancelled by user");
-                    if (_loginCts is not { } current || current.Token == ct)   // новая попытка входа уже идёт — её состояние не трогаем
+                    if (IsLatestLoginAttempt(ct))
                         SetState(SteamAuthState.LoggedOut);
                 }
                 catch (Exception ex) when (ex is AsyncJobFailedException || ex is OperationCanceledException)
@@ -361,6 +361,9 @@ public class SteamAuthService : IDisposable
 
         return new SteamClient(config);
     }
+
+    // Отменённая попытка входа не трогает состояние, если новая попытка уже идёт.
+    private bool IsLatestLoginAttempt(CancellationToken ct) => _loginCts is not { } current || current.Token == ct;
 
     internal const uint CellIdEuropeanRussia = 66;
 
